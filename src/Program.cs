@@ -152,9 +152,9 @@ namespace PublicDownloader
         {
             string full = Path.GetFullPath(path);
             string root = Path.GetPathRoot(full);
-            // Only a drive-letter root such as "C:\" is three characters long with ':' second, so
-            // UNC and device paths fail here.
-            Require(root.Length == 3 && root[1] == ':', "Selecione um disco local; UNC não é aceito.");
+            // Only a drive-letter root such as "C:\" (three characters with ':' second) or, under
+            // Mono, the local file system's root "/" passes, so UNC and device paths fail here.
+            Require((root.Length == 3 && root[1] == ':') || root == "/", "Selecione um disco local; UNC não é aceito.");
             CheckDirectory(root);
             // Each ancestor is checked in turn, so a junction or symlink anywhere above the target
             // is refused, not only at the final folder.
@@ -413,7 +413,7 @@ namespace PublicDownloader
                 string output = Path.GetFullPath(Path.Combine(destination, entry.Name.Replace('/', Path.DirectorySeparatorChar)));
                 // Full paths are kept under 248 characters. Together with the base path limit of
                 // 90, this leaves room for names up to the 220 that SafeName allows.
-                Require(output.StartsWith(destination.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) && output.Length < 248, "Destino fora da raiz ou longo demais.");
+                Require(output.StartsWith(destination.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && output.Length < 248, "Destino fora da raiz ou longo demais.");
                 if (entry.Directory) MakeParents(output, destination);
                 else
                 {
