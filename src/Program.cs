@@ -125,12 +125,12 @@ namespace PublicDownloader
 
         public static Release FetchRelease(CancellationToken token)
         {
-            Require("<RSAKeyValue><Modulus>wcFFi4rUARw2xe1/XE1yy2Pq3l8Irc9nwH914pXXe8S8kfoGOaYFznsXdVva6346SnG0VLsdK76T4wMozD3miPM9vjvPHG5dGgPTyjgMSfklK8PR5EXbb/3MlQcLtJByxnh95iFiUBncE9BMo+xLecT1dG080eeSbCtHm9jls7CSDd9L+6VygJfFPOUY7HnON44GysSmeeP0IWW+X2s+ij4SRzbv+yRf+mhZNtCxr3sWCm9wJj6ZpHgPJL1mQGqUd/RuRMWgi9cD4JndALTioc63Tx4y9ZNuvND44Lww2xGVJVbEYI1yipOIBG3c1nLhSLEysKGcSVaNS0F3A39Sz8dhwotFFqC1w/h/2MSghhScYNyKy2XLDLUYPSK46m5OdsQDnz4sqUQEKyam0S9FOW5J1+rHd6SMni2YabOWh5llHXrCOOtxh2SfA7dntFffFEHSpXFx+yvY2C5W3BhsXoqgTeGf88ByTkUgzI8nmqS3ftIWDivkVRFxFHOyP82L</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>".IndexOf("PLACEHOLDER", StringComparison.Ordinal) < 0, "Chave pública RSA pendente. Envie PublicKeyXml ao responsável pelo build.");
-            const string releaseUrl = "http://203.0.113.10:58080/downloads/release.json";
+            Require(Config.PublicKeyXml.IndexOf("PLACEHOLDER", StringComparison.Ordinal) < 0, "Chave pública RSA pendente. Envie PublicKeyXml ao responsável pelo build.");
+            string releaseUrl = Config.Bootstrap;
             byte[] json = FetchSmall(releaseUrl, 16384, token);
             // The signature is fetched from the same folder as release.json.
             byte[] signature = FetchSmall(new Uri(new Uri(releaseUrl), "release.sig").AbsoluteUri, 1024, token);
-            VerifySignature(json, signature, "<RSAKeyValue><Modulus>wcFFi4rUARw2xe1/XE1yy2Pq3l8Irc9nwH914pXXe8S8kfoGOaYFznsXdVva6346SnG0VLsdK76T4wMozD3miPM9vjvPHG5dGgPTyjgMSfklK8PR5EXbb/3MlQcLtJByxnh95iFiUBncE9BMo+xLecT1dG080eeSbCtHm9jls7CSDd9L+6VygJfFPOUY7HnON44GysSmeeP0IWW+X2s+ij4SRzbv+yRf+mhZNtCxr3sWCm9wJj6ZpHgPJL1mQGqUd/RuRMWgi9cD4JndALTioc63Tx4y9ZNuvND44Lww2xGVJVbEYI1yipOIBG3c1nLhSLEysKGcSVaNS0F3A39Sz8dhwotFFqC1w/h/2MSghhScYNyKy2XLDLUYPSK46m5OdsQDnz4sqUQEKyam0S9FOW5J1+rHd6SMni2YabOWh5llHXrCOOtxh2SfA7dntFffFEHSpXFx+yvY2C5W3BhsXoqgTeGf88ByTkUgzI8nmqS3ftIWDivkVRFxFHOyP82L</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            VerifySignature(json, signature, Config.PublicKeyXml);
             // Only bytes whose signature has already been verified are deserialized.
             Release release = Parse<Release>(json);
             ValidateRelease(release);
@@ -142,9 +142,9 @@ namespace PublicDownloader
             Require(m != null && m.schema == 1, "Schema de manifesto não suportado.");
             Require(m.version != null && Regex.IsMatch(m.version, @"\A[A-Za-z0-9][A-Za-z0-9._-]{0,63}\z") && !m.version.EndsWith("."), "Versão inválida.");
             Require(m.archiveSize > 0 && m.archiveSize <= 21474836480L && m.archiveSha256 != null && Regex.IsMatch(m.archiveSha256, "\\A[0-9a-f]{64}\\z") && m.root == "client-pc-hades1" && m.files > 0 && m.files <= 100000, "Pacote fora dos limites de segurança.");
-            // The package must come from the fixed host, port and /downloads/ folder, end in
-            // ".tar" and carry no query string.
-            Uri uri; Require(Uri.TryCreate(m.archiveUrl, UriKind.Absolute, out uri) && uri.Scheme == "http" && uri.Host == "203.0.113.10" && uri.Port == 58080 && string.IsNullOrEmpty(uri.Query) && string.IsNullOrEmpty(uri.Fragment) && string.IsNullOrEmpty(uri.UserInfo) && Regex.IsMatch(uri.AbsolutePath, "\\A/downloads/[A-Za-z0-9][A-Za-z0-9._-]*\\.tar\\z"), "Origem/caminho do pacote não autorizado.");
+            // The package must come from the host and port of Config.Bootstrap, which served the
+            // manifest, and its /downloads/ folder, end in ".tar" and carry no query string.
+            Uri uri, bootstrap = new Uri(Config.Bootstrap); Require(Uri.TryCreate(m.archiveUrl, UriKind.Absolute, out uri) && uri.Scheme == "http" && uri.Host == bootstrap.Host && uri.Port == bootstrap.Port && string.IsNullOrEmpty(uri.Query) && string.IsNullOrEmpty(uri.Fragment) && string.IsNullOrEmpty(uri.UserInfo) && Regex.IsMatch(uri.AbsolutePath, "\\A/downloads/[A-Za-z0-9][A-Za-z0-9._-]*\\.tar\\z"), "Origem/caminho do pacote não autorizado.");
             Request(m.archiveUrl).Abort();
         }
 
@@ -519,7 +519,7 @@ namespace PublicDownloader
                     // These are the same size limits applied to the network fetch in FetchRelease.
                     Engine.SafeFile(args[1]); Engine.SafeFile(args[2]); Engine.Require(new FileInfo(args[1]).Length <= 16384 && new FileInfo(args[2]).Length <= 1024, "Manifesto/assinatura excede limite.");
                     byte[] json = File.ReadAllBytes(args[1]);
-                    Engine.VerifySignature(json, File.ReadAllBytes(args[2]), "<RSAKeyValue><Modulus>wcFFi4rUARw2xe1/XE1yy2Pq3l8Irc9nwH914pXXe8S8kfoGOaYFznsXdVva6346SnG0VLsdK76T4wMozD3miPM9vjvPHG5dGgPTyjgMSfklK8PR5EXbb/3MlQcLtJByxnh95iFiUBncE9BMo+xLecT1dG080eeSbCtHm9jls7CSDd9L+6VygJfFPOUY7HnON44GysSmeeP0IWW+X2s+ij4SRzbv+yRf+mhZNtCxr3sWCm9wJj6ZpHgPJL1mQGqUd/RuRMWgi9cD4JndALTioc63Tx4y9ZNuvND44Lww2xGVJVbEYI1yipOIBG3c1nLhSLEysKGcSVaNS0F3A39Sz8dhwotFFqC1w/h/2MSghhScYNyKy2XLDLUYPSK46m5OdsQDnz4sqUQEKyam0S9FOW5J1+rHd6SMni2YabOWh5llHXrCOOtxh2SfA7dntFffFEHSpXFx+yvY2C5W3BhsXoqgTeGf88ByTkUgzI8nmqS3ftIWDivkVRFxFHOyP82L</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                    Engine.VerifySignature(json, File.ReadAllBytes(args[2]), Config.PublicKeyXml);
                     Release m = Engine.Parse<Release>(json); Engine.ValidateRelease(m);
                     // The result goes to a text file beside the executable. The exit code is 0 on
                     // PASS and 1 on FAIL.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -33,6 +34,21 @@ internal static class SelfTests {
  /// "012" untouched.
  /// </summary>
  static void HttpCase(string temp,int status,bool badRange){ var listener=new TcpListener(IPAddress.Loopback,0); listener.Start(); int port=((IPEndPoint)listener.LocalEndpoint).Port; Exception serverError=null; string request=""; var thread=new Thread(()=>{ try{ using(TcpClient client=listener.AcceptTcpClient()){ client.ReceiveTimeout=5000; client.SendTimeout=5000; using(Stream s=client.GetStream()){ int b; var builder=new StringBuilder(); while((b=s.ReadByte())>=0){ builder.Append((char)b); if(builder.ToString().EndsWith("\r\n\r\n")) break; if(builder.Length>8192) throw new Exception("request too large"); } request=builder.ToString(); string body=status==200?"0123456789":"3456789"; string headers="HTTP/1.1 "+status+(status==200?" OK":" Partial Content")+"\r\nContent-Length: "+body.Length+"\r\nConnection: close\r\n"+(status==206?"Content-Range: bytes "+(badRange?"2":"3")+"-9/10\r\n":"")+"\r\n"; var writer=Encoding.ASCII.GetBytes(headers+body); s.Write(writer,0,writer.Length); } } }catch(Exception x){serverError=x;} }); thread.IsBackground=true; thread.Start(); string partial=Path.Combine(temp,"http-"+status+"-"+badRange+".part"); File.WriteAllText(partial,"012",Encoding.ASCII); var release=new Release{archiveUrl="http://127.0.0.1:"+port+"/test.tar",archiveSize=10}; try{ if(badRange) Reject(()=>Engine.Download(release,partial,CancellationToken.None,(a,b,c)=>{}),"HTTP range inválido rejeitado"); else { Engine.Download(release,partial,CancellationToken.None,(a,b,c)=>{}); Check(File.ReadAllText(partial)=="0123456789","HTTP "+status+" corpo correto"); } } finally { listener.Stop(); thread.Join(6000); } if(serverError!=null) throw serverError; Check(request.IndexOf("Range: bytes=3-",StringComparison.OrdinalIgnoreCase)>=0,"HTTP envia Range real"); if(badRange) Check(File.ReadAllText(partial)=="012","parcial preservado após range inválido"); }
+ /// <summary>
+ /// PUBLIC_DOWNLOADER_BOOTSTRAP points at a loopback listener that serves release.json and a 384-byte
+ /// release.sig nobody signed: FetchRelease must fetch both and reject the manifest at the signature,
+ /// as --verify-manifest must. The variable is restored afterwards.
+ /// </summary>
+ static void ReleaseCases(string temp){ string saved=Environment.GetEnvironmentVariable("PUBLIC_DOWNLOADER_BOOTSTRAP"); var free=new TcpListener(IPAddress.Loopback,0); free.Start(); int port=((IPEndPoint)free.LocalEndpoint).Port; free.Stop(); var http=new HttpListener(); http.Prefixes.Add("http://127.0.0.1:"+port+"/"); http.Start(); var paths=new List<string>(); var thread=new Thread(()=>{ try{ while(true){ var c=http.GetContext(); string path=c.Request.Url.AbsolutePath; lock(paths) paths.Add(path); byte[] body=path.EndsWith(".sig")?new byte[384]:Encoding.UTF8.GetBytes("{\"schema\":1}"); c.Response.ContentLength64=body.Length; c.Response.OutputStream.Write(body,0,body.Length); c.Response.Close(); } }catch{} }); thread.IsBackground=true; thread.Start();
+  Func<Release> valid=()=>{ Release v=Synthetic(); v.archiveSha256=new string('0',64); v.archiveUrl="http://127.0.0.1:"+port+"/downloads/pacote.tar"; return v; };
+  try{ Environment.SetEnvironmentVariable("PUBLIC_DOWNLOADER_BOOTSTRAP","http://127.0.0.1:"+port+"/downloads/release.json");
+  string error=""; try{ Engine.FetchRelease(CancellationToken.None); }catch(Exception x){ error=x.Message; } lock(paths) Check(error=="Assinatura RSA-SHA256 inválida. Manifesto rejeitado." && string.Join(" ",paths)=="/downloads/release.json /downloads/release.sig","FetchRelease busca manifesto e assinatura no bootstrap e recusa a assinatura");
+  Engine.ValidateRelease(valid()); Check(true,"pacote no host e porta do bootstrap");
+  // Another host, another port, another root and a version ending in "." are each refused.
+  foreach(Action<Release> change in new Action<Release>[]{x=>x.archiveUrl="http://localhost:"+port+"/downloads/pacote.tar",x=>x.archiveUrl="http://127.0.0.1:"+(port+1)+"/downloads/pacote.tar",x=>x.root="outra",x=>x.version="1.0."}){ Release bad=valid(); change(bad); Reject(()=>Engine.ValidateRelease(bad),"release fora das regras recusado"); }
+  string manifest=Path.Combine(temp,"release.json"), signature=Path.Combine(temp,"release.sig"); File.WriteAllBytes(manifest,Engine.Json(valid())); File.WriteAllBytes(signature,new byte[384]);
+  Check(Program.Main(new[]{"--verify-manifest",manifest,signature})==1 && File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"manifest-verification.txt")).StartsWith("FAIL:"),"--verify-manifest recusa manifesto não assinado"); }
+  finally{ Environment.SetEnvironmentVariable("PUBLIC_DOWNLOADER_BOOTSTRAP",saved); http.Close(); } }
  /// <summary>
  /// Each tampered byte is flipped back after its check, so the next check starts from a valid
  /// manifest and signature.
@@ -70,6 +86,7 @@ internal static class SelfTests {
   using(var h=new MemoryStream(Encoding.ASCII.GetBytes("abc"))) Check(Engine.Hash(h,3,CancellationToken.None,(a,b,c)=>{})=="ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad","hash conhecido");
   var rec=new LocalRecord{version="x",destination=temp,sha256="y"}; Check(Engine.Parse<LocalRecord>(Engine.Json(rec)).version=="x","registro JSON");
   HttpCase(temp,206,false); HttpCase(temp,200,false); HttpCase(temp,206,true);
+  ReleaseCases(temp);
   // The temp folder is deleted only on success. A failed run leaves it in place for inspection.
   string result="PASS: "+passed+" verificações sintéticas. Nenhum arquivo de jogo baixado/executado.\r\n"; File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"self-test-results.txt"),result,Encoding.UTF8); Console.WriteLine(result); Directory.Delete(temp,true); return 0; }
   catch(Exception ex){ File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"self-test-results.txt"),"FAIL: "+ex.ToString(),Encoding.UTF8); return 1; } }
