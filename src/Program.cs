@@ -492,7 +492,7 @@ namespace PublicDownloader
                 try
                 {
                     Extract(archive, entries, final, m, readBack, token, progress);
-                    string exe = Path.Combine(final, m.root, "cybetix.exe"); SafeFile(exe);
+                    string exe = Path.Combine(final, m.root, "mhf.exe"); SafeFile(exe);
                     token.ThrowIfCancellationRequested();
                     byte[] record = Json(new LocalRecord { version = m.version, destination = final, sha256 = m.archiveSha256 });
                     using (FileStream out0 = new FileStream(Path.Combine(final, "instalacao-verificada.json"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { out0.Write(record, 0, record.Length); out0.Flush(true); }

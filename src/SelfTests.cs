@@ -37,18 +37,25 @@ internal static class SelfTests {
  /// <summary>
  /// PUBLIC_DOWNLOADER_BOOTSTRAP points at a loopback listener that serves release.json and a 384-byte
  /// release.sig nobody signed: FetchRelease must fetch both and reject the manifest at the signature,
- /// as --verify-manifest must. The variable is restored afterwards.
+ /// as --verify-manifest must. Engine.Install then installs a package found whole as the partial,
+ /// with the executable that MainForm opens. The variable is restored afterwards.
  /// </summary>
  static void ReleaseCases(string temp){ string saved=Environment.GetEnvironmentVariable("PUBLIC_DOWNLOADER_BOOTSTRAP"); var free=new TcpListener(IPAddress.Loopback,0); free.Start(); int port=((IPEndPoint)free.LocalEndpoint).Port; free.Stop(); var http=new HttpListener(); http.Prefixes.Add("http://127.0.0.1:"+port+"/"); http.Start(); var paths=new List<string>(); var thread=new Thread(()=>{ try{ while(true){ var c=http.GetContext(); string path=c.Request.Url.AbsolutePath; lock(paths) paths.Add(path); byte[] body=path.EndsWith(".sig")?new byte[384]:Encoding.UTF8.GetBytes("{\"schema\":1}"); c.Response.ContentLength64=body.Length; c.Response.OutputStream.Write(body,0,body.Length); c.Response.Close(); } }catch{} }); thread.IsBackground=true; thread.Start();
-  Func<Release> valid=()=>{ Release v=Synthetic(); v.archiveSha256=new string('0',64); v.archiveUrl="http://127.0.0.1:"+port+"/downloads/pacote.tar"; return v; };
+  string shortBase=Path.Combine(Path.GetTempPath(),"pd-"+Guid.NewGuid().ToString("N").Substring(0,8)); Func<Release> valid=()=>{ Release v=Synthetic(); v.archiveSha256=new string('0',64); v.archiveUrl="http://127.0.0.1:"+port+"/downloads/pacote.tar"; return v; };
   try{ Environment.SetEnvironmentVariable("PUBLIC_DOWNLOADER_BOOTSTRAP","http://127.0.0.1:"+port+"/downloads/release.json");
   string error=""; try{ Engine.FetchRelease(CancellationToken.None); }catch(Exception x){ error=x.Message; } lock(paths) Check(error=="Assinatura RSA-SHA256 inválida. Manifesto rejeitado." && string.Join(" ",paths)=="/downloads/release.json /downloads/release.sig","FetchRelease busca manifesto e assinatura no bootstrap e recusa a assinatura");
   Engine.ValidateRelease(valid()); Check(true,"pacote no host e porta do bootstrap");
   // Another host, another port, another root and a version ending in "." are each refused.
   foreach(Action<Release> change in new Action<Release>[]{x=>x.archiveUrl="http://localhost:"+port+"/downloads/pacote.tar",x=>x.archiveUrl="http://127.0.0.1:"+(port+1)+"/downloads/pacote.tar",x=>x.root="outra",x=>x.version="1.0."}){ Release bad=valid(); change(bad); Reject(()=>Engine.ValidateRelease(bad),"release fora das regras recusado"); }
   string manifest=Path.Combine(temp,"release.json"), signature=Path.Combine(temp,"release.sig"); File.WriteAllBytes(manifest,Engine.Json(valid())); File.WriteAllBytes(signature,new byte[384]);
-  Check(Program.Main(new[]{"--verify-manifest",manifest,signature})==1 && File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"manifest-verification.txt")).StartsWith("FAIL:"),"--verify-manifest recusa manifesto não assinado"); }
-  finally{ Environment.SetEnvironmentVariable("PUBLIC_DOWNLOADER_BOOTSTRAP",saved); http.Close(); } }
+  Check(Program.Main(new[]{"--verify-manifest",manifest,signature})==1 && File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"manifest-verification.txt")).StartsWith("FAIL:"),"--verify-manifest recusa manifesto não assinado");
+  // Install refuses base paths of 90 characters or more, so the base folder is a short one under
+  // the system temp folder.
+  byte[] package=Tar(Config.Root+"/mhf.exe",48); Release r=valid(), wrong=valid(); using(var ms=new MemoryStream(package)) r.archiveSha256=Engine.Hash(ms,package.Length,CancellationToken.None,(a,b,c)=>{}); Directory.CreateDirectory(shortBase); foreach(Release p in new[]{r,wrong}) File.WriteAllBytes(Path.Combine(shortBase,".cybetix-"+p.archiveSha256+".tar.part"),package);
+  string final=Engine.Install(r,shortBase,true,CancellationToken.None,(a,b,c)=>{}); LocalRecord record=Engine.Parse<LocalRecord>(File.ReadAllBytes(Path.Combine(final,"instalacao-verificada.json")));
+  Check(Path.GetFileName(final).StartsWith("CYBETIX-test-") && File.ReadAllText(Path.Combine(final,Config.Root,"mhf.exe"))=="abc" && record.version==r.version && record.sha256==r.archiveSha256 && !File.Exists(Path.Combine(final,".instalacao-incompleta")),"instalação completa com mhf.exe");
+  string kept=Path.Combine(shortBase,".cybetix-"+wrong.archiveSha256+".tar.part"); Reject(()=>Engine.Install(wrong,shortBase,false,CancellationToken.None,(a,b,c)=>{}),"SHA-256 incorreto recusado"); Check(File.Exists(kept) && new FileInfo(kept).Length==package.Length,"parcial preservado após SHA-256 incorreto"); }
+  finally{ Environment.SetEnvironmentVariable("PUBLIC_DOWNLOADER_BOOTSTRAP",saved); http.Close(); if(Directory.Exists(shortBase)) Directory.Delete(shortBase,true); } }
  /// <summary>
  /// Each tampered byte is flipped back after its check, so the next check starts from a valid
  /// manifest and signature.
