@@ -75,12 +75,12 @@ namespace PublicDownloader
             try
             {
                 string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PublicGameDownloader");
+                statePath = Path.Combine(root, "installed.json");
                 // The parent folder is checked before the app folder is created under it, and the
                 // app folder is checked again after creation.
                 Engine.SafeDirectory(Path.GetDirectoryName(root));
                 if (!Directory.Exists(root)) Directory.CreateDirectory(root);
                 Engine.SafeDirectory(root);
-                statePath = Path.Combine(root, "installed.json");
                 if (File.Exists(statePath))
                 {
                     Engine.SafeFile(statePath);
