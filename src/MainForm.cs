@@ -125,7 +125,7 @@ namespace PublicDownloader
                 // destination, version and hash. A record pointing at a folder that holds another
                 // install is therefore rejected.
                 if (marker.destination != local.destination || marker.version != local.version || marker.sha256 != local.sha256) return false;
-                Engine.SafeFile(Path.Combine(local.destination, "client-pc-hades1", "mhf.exe"));
+                Engine.SafeFile(Path.Combine(local.destination, Config.Root, "mhf.exe"));
                 return true;
             }
             catch { return false; }
@@ -256,7 +256,7 @@ namespace PublicDownloader
             if (!UsableLocal()) { MessageBox.Show(this, "Instalação registrada ausente ou incompleta."); open.Enabled = false; return; }
             try
             {
-                string gameDir = Path.Combine(local.destination, "client-pc-hades1");
+                string gameDir = Path.Combine(local.destination, Config.Root);
                 string game = Path.Combine(gameDir, "mhf.exe");
                 Engine.SafeDirectory(gameDir); Engine.SafeFile(game);
                 // The executable path is run directly, without the shell, with the game folder as

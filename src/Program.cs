@@ -141,7 +141,7 @@ namespace PublicDownloader
         {
             Require(m != null && m.schema == 1, "Schema de manifesto não suportado.");
             Require(m.version != null && Regex.IsMatch(m.version, @"\A[A-Za-z0-9][A-Za-z0-9._-]{0,63}\z") && !m.version.EndsWith("."), "Versão inválida.");
-            Require(m.archiveSize > 0 && m.archiveSize <= 21474836480L && m.archiveSha256 != null && Regex.IsMatch(m.archiveSha256, "\\A[0-9a-f]{64}\\z") && m.root == "client-pc-hades1" && m.files > 0 && m.files <= 100000, "Pacote fora dos limites de segurança.");
+            Require(m.archiveSize > 0 && m.archiveSize <= 21474836480L && m.archiveSha256 != null && Regex.IsMatch(m.archiveSha256, "\\A[0-9a-f]{64}\\z") && m.root == Config.Root && m.files > 0 && m.files <= 100000, "Pacote fora dos limites de segurança.");
             // The package must come from the host and port of Config.Bootstrap, which served the
             // manifest, and its /downloads/ folder, end in ".tar" and carry no query string.
             Uri uri, bootstrap = new Uri(Config.Bootstrap); Require(Uri.TryCreate(m.archiveUrl, UriKind.Absolute, out uri) && uri.Scheme == "http" && uri.Host == bootstrap.Host && uri.Port == bootstrap.Port && string.IsNullOrEmpty(uri.Query) && string.IsNullOrEmpty(uri.Fragment) && string.IsNullOrEmpty(uri.UserInfo) && Regex.IsMatch(uri.AbsolutePath, "\\A/downloads/[A-Za-z0-9][A-Za-z0-9._-]*\\.tar\\z"), "Origem/caminho do pacote não autorizado.");
