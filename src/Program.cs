@@ -366,7 +366,7 @@ namespace PublicDownloader
                 string[] parts = name.Split('/'); string current = parts[0];
                 // Every ancestor seen earlier must have been a directory entry. Ancestors not yet
                 // seen are allowed and are created later by MakeParents.
-                for (int i = 1; i < parts.Length; i++) { bool into; Require(!seen.TryGetValue(current, out into) || into, "Arquivo usado como pasta."); current += "/" + parts[i]; }
+                for (int i = 1; i < parts.Length; i++) { bool isDirectory; Require(!seen.TryGetValue(current, out isDirectory) || isDirectory, "Arquivo usado como pasta."); current += "/" + parts[i]; }
                 // A regular file may not take a name that an earlier entry already used as a
                 // folder prefix.
                 if (!directory) foreach (string existing in seen.Keys) if (existing.StartsWith(name + "/", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Pasta usada como arquivo.");
@@ -488,14 +488,14 @@ namespace PublicDownloader
                 // The marker is written and flushed before anything is extracted. It is removed
                 // only after the executable check and the record write succeed, so any failure or
                 // cancellation leaves it in the folder.
-                using (FileStream m0 = new FileStream(marker, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { byte[] b = Encoding.UTF8.GetBytes("Instalação incompleta. Não abra o jogo."); m0.Write(b, 0, b.Length); m0.Flush(true); }
+                using (FileStream markerFile = new FileStream(marker, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { byte[] b = Encoding.UTF8.GetBytes("Instalação incompleta. Não abra o jogo."); markerFile.Write(b, 0, b.Length); markerFile.Flush(true); }
                 try
                 {
                     Extract(archive, entries, final, m, readBack, token, progress);
                     string exe = Path.Combine(final, m.root, "mhf.exe"); SafeFile(exe);
                     token.ThrowIfCancellationRequested();
                     byte[] record = Json(new LocalRecord { version = m.version, destination = final, sha256 = m.archiveSha256 });
-                    using (FileStream out0 = new FileStream(Path.Combine(final, "instalacao-verificada.json"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { out0.Write(record, 0, record.Length); out0.Flush(true); }
+                    using (FileStream recordFile = new FileStream(Path.Combine(final, "instalacao-verificada.json"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { recordFile.Write(record, 0, record.Length); recordFile.Flush(true); }
                     // Deleting the marker is the last step. Its absence, together with
                     // instalacao-verificada.json, marks a finished install.
                     SafeFile(marker); File.Delete(marker);
