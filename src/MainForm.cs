@@ -43,10 +43,9 @@ namespace PublicDownloader
             var folderLabel = new Label { Text = "Pasta base (cada instalação usa uma subpasta nova)", AutoSize = true, Location = new Point(24, 127) };
             folder.SetBounds(24, 154, 580, 28);
             folder.ReadOnly = true;
-            string preferred = Directory.Exists(@"F:\Games") ? @"F:\Games"
+            folder.Text = Directory.Exists(@"F:\Games") ? @"F:\Games"
                 : Directory.Exists(@"F:\") ? @"F:\"
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Games");
-            folder.Text = preferred;
             folder.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             browse.Text = "Escolher…"; browse.SetBounds(616, 152, 100, 31);
             browse.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -214,7 +213,7 @@ namespace PublicDownloader
             cancellation = new CancellationTokenSource(); SetBusy(true); progress.Value = 0;
             try
             {
-                string destination = await Task.Run(delegate { return Engine.Install(manifest, baseDir, readBack, cancellation.Token, new Action<string,long,long>(Report)); });
+                string destination = await Task.Run(delegate { return Engine.Install(manifest, baseDir, readBack, cancellation.Token, Report); });
                 // The record is built from the captured manifest rather than the field, which a
                 // later check could replace.
                 local = new LocalRecord { version = manifest.version, destination = destination, sha256 = manifest.archiveSha256 };

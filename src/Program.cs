@@ -351,8 +351,8 @@ namespace PublicDownloader
                 Require(checksum == Octal(h, 148, 8), "Checksum do cabeçalho TAR inválido.");
                 string magic = Encoding.ASCII.GetString(h, 257, 6);
                 Require(magic == "ustar\0" || magic == "ustar ", "Apenas TAR ustar permitido.");
-                bool directory = h[156] == (byte)'5';
-                Require(directory || h[156] == 0 || h[156] == (byte)'0', "Link/extensão/dispositivo TAR recusado.");
+                bool directory = h[156] == '5';
+                Require(directory || h[156] == 0 || h[156] == '0', "Link/extensão/dispositivo TAR recusado.");
                 Require(Field(h, 157, 100) == "", "Link TAR recusado.");
                 string name = Field(h, 0, 100);
                 // Only the POSIX "ustar\0" layout carries a name prefix at offset 345. The GNU

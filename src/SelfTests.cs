@@ -67,8 +67,7 @@ internal static class SelfTests {
   // resume and false to restart.
   Check(Engine.ValidateRange(206,"bytes 3-9/10",7,3,10),"206 retoma");
   Check(!Engine.ValidateRange(200,null,10,3,10),"200 reinicia");
-  // The Action cast picks the Reject overload, because ValidateRange returns a value.
-  Reject((Action)(()=>Engine.ValidateRange(206,"bytes 2-9/10",8,3,10)),"range início incorreto");
+  Reject(()=>Engine.ValidateRange(206,"bytes 2-9/10",8,3,10),"range início incorreto");
   Reject(()=>Engine.ValidateRange(206,"bytes 3-8/10",6,3,10),"range final incorreto");
   Reject(()=>Engine.ValidateRange(206,"bytes 3-9/11",7,3,10),"range total incorreto");
   Reject(()=>Engine.ValidateRange(206,"bytes 3-9/10",6,3,10),"range length incorreto");
