@@ -160,8 +160,8 @@ namespace PublicDownloader
                     local.version == release.version && local.sha256 == release.archiveSha256
                         ? "A versão instalada corresponde ao manifesto."
                         : "Atualização de pacote disponível; a instalação anterior será preservada.");
-                // The minimum space is twice the archive size plus 256 MiB, presumably room for
-                // both the downloaded package and the installed files. For example, a
+                // The minimum space is twice the archive size plus 256 MiB, the same reserve that
+                // Engine.Install requires for the package and its extracted copy. For example, a
                 // 3,000,000,000-byte archive shows 3.00 GB for the package and 6.27 GB as the
                 // minimum.
                 status.Text = "Pacote: " + (release.archiveSize / 1000000000.0).ToString("N2") + " GB. Espaço mínimo: " +
